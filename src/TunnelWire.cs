@@ -15,6 +15,7 @@ public static class TunnelWire
     /// and all of it is authenticated as associated data.
     /// </summary>
     private const int EncryptedHeaderSize = 25;
+    private const int TunnelIdSize = 16;
     private const int TagSize = 16;
 
     public static byte[] BuildHello(string relayTicket)
@@ -44,9 +45,7 @@ public static class TunnelWire
         if (key.Length != 32) throw new ArgumentException("کلید تونل باید ۳۲ بایت باشد", nameof(key));
         var packet = new byte[EncryptedHeaderSize + plaintext.Length + TagSize];
         packet[0] = (byte)type;
-        // The tunnel id slot is 16 bytes, the same size as the tag, so TagSize serves as its
-        // length here.
-        tunnelId.TryWriteBytes(packet.AsSpan(1, TagSize));
+        tunnelId.TryWriteBytes(packet.AsSpan(1, TunnelIdSize));
         BinaryPrimitives.WriteUInt64BigEndian(packet.AsSpan(17, 8), sequence);
 
         var nonce = BuildNonce(type, sequence);
@@ -69,7 +68,7 @@ public static class TunnelWire
         // Undefined type bytes and Hello are refused before decryption, since Hello is never
         // sealed.
         if (!Enum.IsDefined(typeof(TunnelPacketType), type) || type is TunnelPacketType.Hello) return false;
-        tunnelId = new Guid(packet.Slice(1, TagSize));
+        tunnelId = new Guid(packet.Slice(1, TunnelIdSize));
         sequence = BinaryPrimitives.ReadUInt64BigEndian(packet.Slice(17, 8));
         var cipherLength = packet.Length - EncryptedHeaderSize - TagSize;
         plaintext = new byte[cipherLength];
