@@ -63,7 +63,7 @@ public static class TunnelWire
         type = 0; tunnelId = Guid.Empty; sequence = 0; plaintext = Array.Empty<byte>();
         // The minimum is 41 bytes, a 25-byte header plus a 16-byte tag, which allows an empty
         // plaintext.
-        if (packet.Length < 41 || key.Length != 32) return false;
+        if (packet.Length < EncryptedHeaderSize + TagSize || key.Length != 32) return false;
         type = (TunnelPacketType)packet[0];
         // Undefined type bytes and Hello are refused before decryption, since Hello is never
         // sealed.
