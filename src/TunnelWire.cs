@@ -129,8 +129,8 @@ public sealed class SequenceWindow
             // highest seen.
             if (sequence == 0 || (_maximum > 1024 && sequence < _maximum - 1024) || !_seen.Add(sequence)) return false;
             if (sequence > _maximum) _maximum = sequence;
-            // Pruning runs only past 2048 entries and drops numbers below the window, which line
-            // 113 refuses anyway.
+            // Pruning runs only past 2048 entries and drops numbers below the window, which the
+            // first check refuses anyway.
             if (_seen.Count > 2048)
             {
                 var cutoff = _maximum > 1024 ? _maximum - 1024 : 0;
